@@ -1,0 +1,7 @@
+public class Greeter
+{
+    public static string Hello(string name)
+    {
+        return "Hello, " + name + "!";
+    }
+}
