@@ -43,7 +43,7 @@ namespace ZALDENEX.Libiray.Mysql
 
             CallBack_Exception = null;
 
-            RootConnection.Close();
+            RootConnection?.Close();
         }
 
         public MysqlQuery NewQueryObject()
