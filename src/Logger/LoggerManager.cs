@@ -91,14 +91,11 @@ namespace ZALDENEX.Libiray.Logger
         {
             string ConcatLine = string.Empty;
 
-            if (!string.IsNullOrEmpty(LineHistory))
-                ConcatLine += "\n";
-
             if (IsDateTimeForText)
                 ConcatLine += string.Format("[{0}]", DateTime.Now.ToString("HH:mm:ss"));
 
 
-            LineHistory += ConcatLine + line;
+            LineHistory += ConcatLine + line + "\n";
 
         }
 
