@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ZALDENEX.Libiray.Network;
 using Lidgren.Network;
 using System.IO;
@@ -46,6 +47,12 @@ namespace ZALDENEX.Libiray.Plugins
                             pluginObject.Load();
                         }
                     }
+                }
+
+                foreach (var plugin in ListPlugins.Values.Where(o => !File.Exists(o.Path)).ToList())
+                {
+                    ListPlugins.Remove(plugin.Name);
+                    PluginUnloaded(plugin);
                 }
 
                 Helper.setTimeout(ScanDirectory, 1);
