@@ -49,14 +49,13 @@ namespace ZALDENEX.Libiray.Tests
             int once = 0, again = 0;
             Helper.setTimeout(() => Interlocked.Increment(ref once), 0.05);
             var timer = Helper.setInterval(() => Interlocked.Increment(ref again), 0.05);
-            Thread.Sleep(500);
+            Assert.True(SpinWait.SpinUntil(() => once > 0 && again >= 3, 5000));
             timer.Stop();
-            Thread.Sleep(100);
+            Thread.Sleep(300);
             int stopped = again;
             Thread.Sleep(300);
 
             Assert.Equal(1, once);
-            Assert.True(stopped >= 3);
             Assert.Equal(stopped, again);
         }
 
