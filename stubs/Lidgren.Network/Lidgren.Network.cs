@@ -233,8 +233,9 @@ namespace Lidgren.Network
 
         public void SendMessage(NetOutgoingMessage msg, IList<NetConnection> recipients, NetDeliveryMethod method, int sequenceChannel)
         {
+            var data = msg.Data.ToArray();
             foreach (var connection in recipients)
-                connection.Send(msg.Data.ToArray());
+                connection.Send(data);
         }
 
         public void SendToAll(NetOutgoingMessage msg, NetDeliveryMethod method) => SendMessage(msg, ConnectionsNow(), method, 0);
