@@ -62,10 +62,14 @@ namespace ZALDENEX.Libiray.Mysql
 
             try
             {
-                return new MySqlCommand(SQL, Manager.RootConnection).ExecuteScalar().ToString();
+                lock (Connection)
+                {
+                    return new MySqlCommand(SQL, Manager.RootConnection).ExecuteScalar().ToString();
+                }
             }
-            catch
+            catch (Exception exc)
             {
+                Manager.CallBack_Exception?.Invoke(new Exception("Fatal Error: HTTP_Mysql.GetOne('" + SQL + "'): " + exc.Message));
                 return "";
             }
         }
@@ -79,30 +83,31 @@ namespace ZALDENEX.Libiray.Mysql
             {
                 lock (Connection)
                 {
-                    var DataReader = new MySqlCommand(SQL, Connection).ExecuteReader();
-                    var isNullResult = true;
-                    if (DataReader.HasRows)
+                    using (var DataReader = new MySqlCommand(SQL, Connection).ExecuteReader())
                     {
-                        while (DataReader.Read())
+                        var isNullResult = true;
+                        if (DataReader.HasRows)
                         {
-                            isNullResult = false;
-                            Result.Add(new Dictionary<string, string>());
-                            for (int i = 0; i < DataReader.FieldCount; i++)
+                            while (DataReader.Read())
                             {
-                                var fieldName = DataReader.GetName(i);
+                                isNullResult = false;
+                                Result.Add(new Dictionary<string, string>());
+                                for (int i = 0; i < DataReader.FieldCount; i++)
+                                {
+                                    var fieldName = DataReader.GetName(i);
 
 
-                                if (!Result[Result.Count - 1].ContainsKey(fieldName))
-                                    Result[Result.Count - 1].Add(fieldName, DataReader.GetValue(i).ToString());
+                                    if (!Result[Result.Count - 1].ContainsKey(fieldName))
+                                        Result[Result.Count - 1].Add(fieldName, DataReader.GetValue(i).ToString());
+                                }
                             }
                         }
+
+                        DataReader.Close();
+
+                        if (isNullResult)
+                            return null;
                     }
-
-                    DataReader.Close();
-                    DataReader = null;
-
-                    if (isNullResult)
-                        return null;
                 }
             }
             catch (Exception exc)
@@ -170,7 +175,7 @@ namespace ZALDENEX.Libiray.Mysql
         {
             for (int i = 0; i < args.Length; i++)
             {
-                args[i] = MySqlHelper.EscapeString(args[i].ToString());
+                args[i] = MySqlHelper.EscapeString(Convert.ToString(args[i]));
             }
             return args;
         }
