@@ -35,12 +35,18 @@ namespace ZALDENEX.Libiray.Tests
             Assert.Matches(@"^\[\d\d:\d\d:\d\d\]third$", lines[2]);
             logger.Clear();
             Assert.Equal("", File.ReadAllText(file));
+            System.Threading.Tasks.Parallel.For(0, 5000, i => logger.Write("many"));
+            Assert.Equal(5000, WaitForLines(file, 5000).Length);
 
             var errors = new List<Exception>();
             var missing = new LoggerManager(Path.Combine(path, "missing"), "Test");
             missing.OnError += errors.Add;
             missing.Clear();
             Assert.IsType<DirectoryNotFoundException>(Assert.Single(errors));
+            missing.Write("kept");
+            Assert.True(SpinWait.SpinUntil(() => errors.Count > 1, 5000));
+            Directory.CreateDirectory(missing.Path);
+            Assert.EndsWith("]kept", Assert.Single(WaitForLines(Path.Combine(missing.Path, "Test_" + DateTime.Now.ToString("dd-MM-yyyy") + ".log"), 1)));
         }
 
         [Fact]

@@ -73,17 +73,30 @@ namespace ZALDENEX.Libiray.Logger
         #region Work
 
         private string LineHistory = string.Empty;
+        private readonly object LineHistoryLock = new object();
 
         private void PoolToFile()
         {
-            if (LineHistory.Length <= 0)
-                return;
+            string fullLine;
+            lock (LineHistoryLock)
+            {
+                if (LineHistory.Length <= 0)
+                    return;
 
-            string fullLine = LineHistory;
-            LineHistory = string.Empty;
+                fullLine = LineHistory;
+                LineHistory = string.Empty;
+            }
 
-
-            File.AppendAllText(Path + "/" + string.Format("{0}", Name) + (IsDateTimeForName ? string.Format("_{0}", DateTime.Now.ToString("dd-MM-yyyy")) : "") + ".log", fullLine);
+            try
+            {
+                File.AppendAllText(Path + "/" + string.Format("{0}", Name) + (IsDateTimeForName ? string.Format("_{0}", DateTime.Now.ToString("dd-MM-yyyy")) : "") + ".log", fullLine);
+            }
+            catch (Exception exc)
+            {
+                lock (LineHistoryLock)
+                    LineHistory = fullLine + LineHistory;
+                Exception = exc;
+            }
             fullLine = null;
         }
 
@@ -95,7 +108,8 @@ namespace ZALDENEX.Libiray.Logger
                 ConcatLine += string.Format("[{0}]", DateTime.Now.ToString("HH:mm:ss"));
 
 
-            LineHistory += ConcatLine + line + "\n";
+            lock (LineHistoryLock)
+                LineHistory += ConcatLine + line + "\n";
 
         }
 
@@ -103,7 +117,8 @@ namespace ZALDENEX.Libiray.Logger
         {
             try
             {
-                LineHistory = string.Empty;
+                lock (LineHistoryLock)
+                    LineHistory = string.Empty;
                 File.WriteAllText(Path + "/" + string.Format("{0}", Name) + (IsDateTimeForName ? string.Format("_{0}", DateTime.Now.ToString("dd-MM-yyyy")) : "") + ".log", "");
             }
             catch (Exception exc) { Exception = exc; }
