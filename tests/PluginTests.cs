@@ -21,7 +21,7 @@ namespace ZALDENEX.Libiray.Tests
         public void LoadsEveryPluginAndCallsItsHooks()
         {
             var path = NewFolder();
-            File.WriteAllText(Path.Combine(path, "First.cs"), "public class First { public static int Add(int a, int b) { return a + b; } }");
+            File.WriteAllText(Path.Combine(path, "First.cs"), "public class First { public static int Add(int a, int b) { return a + b; } public int Twice(int a) { return a * 2; } }");
             File.WriteAllText(Path.Combine(path, "Second.cs"), "public class Second { public static string Name() { return ZALDENEX.Libiray.Helper.Json.Encode(\"second\"); } }");
             var loaded = new BlockingCollection<Plugin>();
             var manager = new PluginManager(path);
@@ -30,6 +30,7 @@ namespace ZALDENEX.Libiray.Tests
 
             var plugins = new[] { NetworkTests.Take(loaded), NetworkTests.Take(loaded) }.OrderBy(o => o.Name).ToArray();
             Assert.Equal(5, plugins[0].CallHook("Add", 2, 3));
+            Assert.Equal(8, plugins[0].CallHook("Twice", 4));
             Assert.Equal("\"second\"", plugins[1].CallHook("Name"));
             Assert.Null(plugins[0].CallHook("Missing"));
 
@@ -56,6 +57,20 @@ namespace ZALDENEX.Libiray.Tests
 
             File.Delete(Path.Combine(path, "Gone.cs"));
             Assert.Equal("Gone", NetworkTests.Take(unloaded));
+        }
+
+        [Fact]
+        public void LoadsWithNoLoadHandler()
+        {
+            var path = NewFolder();
+            File.WriteAllText(Path.Combine(path, "Lone.cs"), "public class Lone { }");
+            var unloaded = new BlockingCollection<Plugin>();
+            var manager = new PluginManager(path);
+            manager.OnUnloadPlugin += (m, plugin) => unloaded.Add(plugin);
+            manager.Initialization();
+
+            File.Delete(Path.Combine(path, "Lone.cs"));
+            Assert.NotNull(NetworkTests.Take(unloaded).Assembly);
         }
     }
 }

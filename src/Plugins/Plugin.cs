@@ -72,7 +72,7 @@ namespace ZALDENEX.Libiray.Plugins
                 if (method == null)
                     return null;
 
-                return method.Invoke(default, args);
+                return method.Invoke(method.IsStatic ? null : Activator.CreateInstance(method.ReflectedType), args);
             }
 
             return null;

@@ -69,7 +69,7 @@ namespace ZALDENEX.Libiray.Plugins
         {
             LoadedPlugins[plugin.Name] = plugin;
 
-            OnLoadPlugin(this, plugin);
+            OnLoadPlugin?.Invoke(this, plugin);
         }
 
         internal void PluginUnloaded(Plugin plugin)
@@ -77,7 +77,7 @@ namespace ZALDENEX.Libiray.Plugins
             if (LoadedPlugins.ContainsKey(plugin.Name))
                 LoadedPlugins.Remove(plugin.Name);
 
-            OnUnloadPlugin(this, plugin);
+            OnUnloadPlugin?.Invoke(this, plugin);
         }
     }
 }
