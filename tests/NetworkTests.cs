@@ -100,6 +100,27 @@ namespace ZALDENEX.Libiray.Tests
         }
 
         [Fact]
+        public void EventsWithoutHandlersAreSkipped()
+        {
+            int port = FreePort();
+            var clientEvents = new BlockingCollection<string>();
+            var server = new Server("tests", port);
+            server.OnConnected += (s, connection) => s.SendMessage(connection, "hi");
+            Assert.True(server.Start());
+
+            for (int i = 0; i < 2; i++)
+            {
+                var client = new Client("tests");
+                client.OnReceivedMessage += (c, connection, message) => clientEvents.Add(message.ReadString());
+                client.Connect("localhost", port);
+                Assert.Equal("hi", Take(clientEvents));
+                client.SendMessage("unheard");
+                client.Disconnect();
+            }
+            server.Stop();
+        }
+
+        [Fact]
         public void TakenPortAndMissingServerFail()
         {
             int port = FreePort();

@@ -25,17 +25,17 @@ namespace ZALDENEX.Libiray.Network
                         switch ((NetConnectionStatus) message.ReadByte())
                         {
                             case NetConnectionStatus.Connected:
-                                OnConnected(this, message.SenderConnection);
+                                OnConnected?.Invoke(this, message.SenderConnection);
                                 break;
                             case NetConnectionStatus.Disconnected:
-                                OnDisconnected(this, message.SenderConnection);
+                                OnDisconnected?.Invoke(this, message.SenderConnection);
                                 break;
                         }
 
                         break;
 
                     case NetIncomingMessageType.Data:
-                        OnReceivedMessage(this, message.SenderConnection, message);
+                        OnReceivedMessage?.Invoke(this, message.SenderConnection, message);
                         break;
                 }
 

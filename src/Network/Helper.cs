@@ -40,6 +40,8 @@ namespace ZALDENEX.Libiray.Network
                     case "Single":
                         msg.Write((float) listObjects[i]);
                         break;
+                    default:
+                        throw new NotSupportedException("A packet can't hold a value of type " + listObjects[i].GetType().Name);
                 }
             }
             return msg;
