@@ -46,7 +46,7 @@ namespace ZALDENEX.Libiray.Tests
             missing.Write("kept");
             Assert.True(SpinWait.SpinUntil(() => errors.Count > 1, 5000));
             Directory.CreateDirectory(missing.Path);
-            Assert.EndsWith("]kept", Assert.Single(WaitForLines(Path.Combine(missing.Path, "Test_" + DateTime.Now.ToString("dd-MM-yyyy") + ".log"), 1)));
+            Assert.EndsWith("]kept", Assert.Single(WaitForLines(Path.Combine(missing.Path, Path.GetFileName(file)), 1)));
         }
 
         [Fact]
